@@ -6,7 +6,7 @@ namespace ThumbnailProvider
     using System.Runtime.InteropServices.ComTypes;
     using System.IO;
     using System.Xml.Linq;
-    using SharpZipLib.Zip;
+    using ICSharpCode.SharpZipLib.Zip;
     using System.Net;
     using System.Net.Cache;
     using System.Windows.Media.Imaging;
