@@ -51,17 +51,17 @@ namespace CustomInstallAction
             rk.SetValue("{A936B807-6C43-436b-8447-01C2CCFD845B}", "Mga Manga Thumbnail Provider", RegistryValueKind.String);
 
             Process p = new Process();
-            p.StartInfo.FileName = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework\v2.0.50727\regasm.exe";
+            p.StartInfo.FileName = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe";
             // The DLL is expected beside this installer assembly; /codebase records its path so it
             // need not be in the GAC.
             p.StartInfo.Arguments = @"/codebase """ + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "MgaThumbnailProvider.dll") + @"""";
             p.StartInfo.UseShellExecute = false;
             p.Start();
-            // Waiting keeps the steps in order; the exit code is not checked, so a failed
-            // registration goes unnoticed.
+            // Waiting keeps the steps in order; a failed registration fails the install.
             p.WaitForExit();
+            if (p.ExitCode != 0) throw new InstallException("regasm exited with code " + p.ExitCode);
 
-            string Regasm64 = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework64\v2.0.50727\regasm.exe";
+            string Regasm64 = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework64\v4.0.30319\regasm.exe";
 
             // The 64-bit regasm exists only on 64-bit Windows; running both makes the provider
             // visible to 32- and 64-bit Explorer.
@@ -73,6 +73,7 @@ namespace CustomInstallAction
                 p.StartInfo.UseShellExecute = false;
                 p.Start();
                 p.WaitForExit();
+                if (p.ExitCode != 0) throw new InstallException("regasm exited with code " + p.ExitCode);
             }
         }
 
@@ -89,13 +90,13 @@ namespace CustomInstallAction
             Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved", true).DeleteValue("{A936B807-6C43-436b-8447-01C2CCFD845B}", false);
 
             Process p = new Process();
-            p.StartInfo.FileName = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework\v2.0.50727\regasm.exe";
+            p.StartInfo.FileName = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe";
             p.StartInfo.Arguments = @"/unregister """ + Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "MgaThumbnailProvider.dll") + @"""";
             p.StartInfo.UseShellExecute = false;
             p.Start();
             p.WaitForExit();
 
-            string Regasm64 = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework64\v2.0.50727\regasm.exe";
+            string Regasm64 = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework64\v4.0.30319\regasm.exe";
 
             if (File.Exists(Regasm64))
             {
