@@ -59,5 +59,31 @@ namespace Tests
 
             Assert.Throws<InstallException>(() => Installed((Installer)Activator.CreateInstance(lone)));
         }
+
+        [Fact]
+        public void UninstallRemovesOnlyWhatCommitWrote()
+        {
+            Installer installer = Installed(new MyInstaller());
+            Registry.ClassesRoot.CreateSubKey(".mga").SetValue("", "OtherProgram.Document");
+
+            installer.Uninstall(new Hashtable());
+
+            Assert.Equal("OtherProgram.Document", Registry.ClassesRoot.OpenSubKey(".mga").GetValue(""));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(".mga" + Shellex));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(".wmga" + Shellex));
+            Assert.Null(Registry.LocalMachine.OpenSubKey(Approved).GetValue(Clsid));
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(@"CLSID\" + Clsid));
+        }
+
+        [Fact]
+        public void UninstallPassesOverMissingApprovedKey()
+        {
+            Installer installer = Installed(new MyInstaller());
+            Registry.LocalMachine.DeleteSubKeyTree(Approved);
+
+            installer.Uninstall(new Hashtable());
+
+            Assert.Null(Registry.ClassesRoot.OpenSubKey(@"CLSID\" + Clsid));
+        }
     }
 }

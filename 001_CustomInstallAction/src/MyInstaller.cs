@@ -80,14 +80,12 @@ namespace CustomInstallAction
         public override void Uninstall(System.Collections.IDictionary savedState)
         {
             base.Uninstall(savedState);
-            // This deletes the whole .mga and .wmga keys, including any associations other
-            // programs added under them, not just the shellex entry written in Commit.
-            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(".mga");
-            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(".wmga");
+            // Only the shellex entry written in Commit goes; other programs' associations stay.
+            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(".mga\\shellex\\{e357fccd-a995-4576-b01f-234630154e96}");
+            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree(".wmga\\shellex\\{e357fccd-a995-4576-b01f-234630154e96}");
 
-            // Passing false means a missing value is ignored, but OpenSubKey returns null if the
-            // Approved key itself is absent, so this line then throws.
-            Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved", true).DeleteValue("{A936B807-6C43-436b-8447-01C2CCFD845B}", false);
+            // A missing Approved key, like a missing value, is passed over.
+            Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved", true)?.DeleteValue("{A936B807-6C43-436b-8447-01C2CCFD845B}", false);
 
             Process p = new Process();
             p.StartInfo.FileName = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe";
