@@ -108,18 +108,20 @@ namespace ThumbnailProvider
                         bm.EndInit();
                     }
                 }
-                int bitmapSize = bm.PixelHeight * bm.PixelWidth * bm.Format.BitsPerPixel;
-                int bitmapHeight = bm.PixelHeight;
-                int bitmapWidth = bm.PixelWidth;
-                int bitmapStride = bm.PixelWidth * bm.Format.BitsPerPixel / 8;
+                // The Bitmap below is Format32bppPArgb, whatever format the page was decoded in.
+                BitmapSource pbgra = new FormatConvertedBitmap(bm, PixelFormats.Pbgra32, null, 0);
+                int bitmapSize = pbgra.PixelHeight * pbgra.PixelWidth * pbgra.Format.BitsPerPixel;
+                int bitmapHeight = pbgra.PixelHeight;
+                int bitmapWidth = pbgra.PixelWidth;
+                int bitmapStride = pbgra.PixelWidth * pbgra.Format.BitsPerPixel / 8;
                 byte[] bitmap = new byte[bitmapSize];
-                bm.CopyPixels(bitmap, bitmapStride, 0);
+                pbgra.CopyPixels(bitmap, bitmapStride, 0);
                 unsafe
                 {
                     fixed (byte* bitmapPointer = bitmap)
                     {
                         IntPtr bitmapIntPtr = new IntPtr((void*)bitmapPointer);
-                        Bitmap Bmp = new Bitmap(bm.PixelWidth, bm.PixelHeight, bitmapStride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bitmapIntPtr);
+                        Bitmap Bmp = new Bitmap(pbgra.PixelWidth, pbgra.PixelHeight, bitmapStride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bitmapIntPtr);
                         hBitmap = Bmp.GetHbitmap(System.Drawing.Color.Transparent);
                     }
                 }
