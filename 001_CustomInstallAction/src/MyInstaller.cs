@@ -43,12 +43,15 @@ namespace CustomInstallAction
             //register thumbnail provider for .mga and .wmga
             RegistryKey rk = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(".mga\\shellex\\{e357fccd-a995-4576-b01f-234630154e96}");
             rk.SetValue("", "{A936B807-6C43-436b-8447-01C2CCFD845B}", RegistryValueKind.String);
+            rk.Close();
             rk = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(".wmga\\shellex\\{e357fccd-a995-4576-b01f-234630154e96}");
             rk.SetValue("", "{A936B807-6C43-436b-8447-01C2CCFD845B}", RegistryValueKind.String);
+            rk.Close();
 
             // Explorer only loads shell extensions whose class ID is listed under Approved.
             rk = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Shell Extensions\Approved");
             rk.SetValue("{A936B807-6C43-436b-8447-01C2CCFD845B}", "Mga Manga Thumbnail Provider", RegistryValueKind.String);
+            rk.Close();
 
             Process p = new Process();
             p.StartInfo.FileName = Environment.GetEnvironmentVariable("SystemRoot") + @"\Microsoft.NET\Framework\v4.0.30319\regasm.exe";

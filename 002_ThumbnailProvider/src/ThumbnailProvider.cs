@@ -77,6 +77,7 @@ namespace ThumbnailProvider
                         }
                     }
 
+                    if (file == null) throw new InvalidDataException("Content/Manga.xml lists no page");
                     if (file.ToLower().StartsWith("http://"))
                     {
                         HttpWebRequest httpRqst = WebRequest.Create(file) as HttpWebRequest;
@@ -90,6 +91,7 @@ namespace ThumbnailProvider
                         }
                         else
                         {
+                            httpRsps?.Close();
                             return;
                         }
                     }
@@ -103,6 +105,8 @@ namespace ThumbnailProvider
                     using (MemoryStream st = new MemoryStream())
                     {
                         CopyStream(imageStream, st);
+                        // Closing the response stream also frees the http connection.
+                        imageStream.Close();
                         st.Seek(0, SeekOrigin.Begin);
                         bm.StreamSource = st;
                         bm.EndInit();
@@ -121,13 +125,17 @@ namespace ThumbnailProvider
                     fixed (byte* bitmapPointer = bitmap)
                     {
                         IntPtr bitmapIntPtr = new IntPtr((void*)bitmapPointer);
-                        Bitmap Bmp = new Bitmap(pbgra.PixelWidth, pbgra.PixelHeight, bitmapStride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bitmapIntPtr);
-                        hBitmap = Bmp.GetHbitmap(System.Drawing.Color.Transparent);
+                        using (Bitmap Bmp = new Bitmap(pbgra.PixelWidth, pbgra.PixelHeight, bitmapStride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bitmapIntPtr))
+                        {
+                            hBitmap = Bmp.GetHbitmap(System.Drawing.Color.Transparent);
+                        }
                     }
                 }
             }
             catch
             {
+                // Explorer gets the failure as an error HRESULT, not success with no bitmap.
+                throw;
             }
         }
 
