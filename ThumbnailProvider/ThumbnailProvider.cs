@@ -114,9 +114,7 @@ namespace ThumbnailProvider
                 }
                 // The Bitmap below is Format32bppPArgb, whatever format the page was decoded in.
                 BitmapSource pbgra = new FormatConvertedBitmap(bm, PixelFormats.Pbgra32, null, 0);
-                int bitmapSize = pbgra.PixelHeight * pbgra.PixelWidth * pbgra.Format.BitsPerPixel;
-                int bitmapHeight = pbgra.PixelHeight;
-                int bitmapWidth = pbgra.PixelWidth;
+                int bitmapSize = pbgra.PixelHeight * pbgra.PixelWidth * pbgra.Format.BitsPerPixel / 8;
                 int bitmapStride = pbgra.PixelWidth * pbgra.Format.BitsPerPixel / 8;
                 byte[] bitmap = new byte[bitmapSize];
                 pbgra.CopyPixels(bitmap, bitmapStride, 0);
@@ -124,7 +122,7 @@ namespace ThumbnailProvider
                 {
                     fixed (byte* bitmapPointer = bitmap)
                     {
-                        IntPtr bitmapIntPtr = new IntPtr((void*)bitmapPointer);
+                        IntPtr bitmapIntPtr = new IntPtr(bitmapPointer);
                         using (Bitmap Bmp = new Bitmap(pbgra.PixelWidth, pbgra.PixelHeight, bitmapStride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bitmapIntPtr))
                         {
                             hBitmap = Bmp.GetHbitmap(System.Drawing.Color.Transparent);
@@ -153,7 +151,7 @@ namespace ThumbnailProvider
         {
             byte[] buffer = new byte[4096];
             int read = 0;
-            while ((read = source.Read(buffer, 0, 4096)) > 0)
+            while ((read = source.Read(buffer, 0, buffer.Length)) > 0)
             {
                 target.Write(buffer, 0, read);
             }
